@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+
+namespace Galsanix.Verteilung
+{
+    [JsonSerializable(typeof(TeilStand))]
+    internal partial class TeilJson : JsonSerializerContext
+    {
+    }
+}
