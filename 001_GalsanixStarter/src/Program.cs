@@ -55,7 +55,7 @@ internal static class Program
         });
 
         var uhr = System.Diagnostics.Stopwatch.StartNew();
-        var ausgang = await Ablauf.AktualisiereAsync(ziel, server, plattform, Console.WriteLine, fortschritt);
+        var ausgang = await Ablauf.AktualisiereAsync(ziel, server, plattform, Console.WriteLine, fortschritt, CancellationToken.None);
         Console.WriteLine($"{ausgang.Meldung}  ({uhr.Elapsed.TotalSeconds:0} s)");
         // Exit code 1 on failure, 0 otherwise.
         return ausgang.Fehler ? 1 : 0;
