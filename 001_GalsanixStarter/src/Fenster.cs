@@ -232,7 +232,7 @@ internal sealed class Fenster : Window
         var fortschritt = new Progress<Fortschritt>(ZeigeFortschritt);
 
         var ausgang = await Ablauf.AktualisiereAsync(
-            Installation.Ordner, "https://spiel.example/update/",
+            Installation.Ordner, Environment.GetEnvironmentVariable("GALSANIX_SERVER") ?? "https://spiel.example/update/",
             Installation.Plattform, text => _status.Text = text, fortschritt, _abbruch.Token);
 
         _status.Text = ausgang.Meldung;
