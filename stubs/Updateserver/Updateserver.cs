@@ -25,8 +25,9 @@ public static class Updateserver
                 GetOption("start", ""), GetOption("plattform", "windows"));
             Console.WriteLine($"{verzeichnis.Plattform} {verzeichnis.Version}: {verzeichnis.Dateien.Count} Dateien in {ausgabe}");
         }
-        using var server = Bediene(ausgabe, int.Parse(GetOption("port", "8080")));
-        Console.WriteLine($"http://127.0.0.1:{GetOption("port", "8080")}/update/");
+        var port = int.Parse(GetOption("port", "8080"));
+        using var server = Bediene(ausgabe, port);
+        Console.WriteLine($"http://127.0.0.1:{port}/update/");
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }
