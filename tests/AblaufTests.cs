@@ -18,8 +18,8 @@ public sealed class AblaufTests : IDisposable
 
     public void Dispose() => _stand.Dispose();
 
-    private Task<Ausgang> Aktualisiere() =>
-        Ablauf.AktualisiereAsync(_stand.Ziel, _stand.Server, "windows", _ => { }, _still, CancellationToken.None);
+    private Task<Ausgang> Aktualisiere(string? server = null) =>
+        Ablauf.AktualisiereAsync(_stand.Ziel, server ?? _stand.Server, "windows", _ => { }, _still, CancellationToken.None);
 
     [Fact]
     public void Konsole_installiert_und_gibt_bei_Fehlern_1_zurueck()
@@ -92,14 +92,12 @@ public sealed class AblaufTests : IDisposable
     [Fact]
     public async Task Ablauf_meldet_Offline_neues_Format_und_laufendes_Spiel()
     {
-        var offline = await Ablauf.AktualisiereAsync(_stand.Ziel, "http://127.0.0.1:9/update/", "windows",
-            _ => { }, _still, default);
+        var offline = await Aktualisiere("http://127.0.0.1:9/update/");
         Assert.Equal(new Ausgang(null, Texte.Hole("offlineLeer"), true), offline);
 
         var installiert = await Aktualisiere();
         Assert.False(installiert.Fehler);
-        offline = await Ablauf.AktualisiereAsync(_stand.Ziel, "http://127.0.0.1:9/update/", "windows",
-            _ => { }, _still, default);
+        offline = await Aktualisiere("http://127.0.0.1:9/update/");
         Assert.Equal("1.0.0", offline.Spielbar!.Version);
         Assert.Equal(Texte.Hole("offline", "1.0.0"), offline.Meldung);
 
