@@ -57,6 +57,16 @@ public sealed class AblaufTests : IDisposable
         for (var i = 0; i < 100 && !File.Exists(gestartet); i++)
             await Task.Delay(50);
         Assert.True(File.Exists(gestartet));
+
+        // Geschlossen, während der Abgleich noch läuft: der Abbruch endet still.
+        fenster = new Fenster();
+        fenster.Show();
+        fenster.Close();
+        for (var i = 0; i < 20; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
     }
 
     [Fact]

@@ -147,8 +147,13 @@ internal sealed class Fenster : Window
 
         Content = wurzel;
         // The update flow starts only after the window is shown, so status updates have a visible
-        // target.
-        Opened += async (_, _) => await StarteAblaufAsync();
+        // target. Closing cancels the run, and that cancellation ends here instead of escaping
+        // onto the dispatcher.
+        Opened += async (_, _) =>
+        {
+            try { await StarteAblaufAsync(); }
+            catch (OperationCanceledException) when (_abbruch.IsCancellationRequested) { }
+        };
         Closing += (_, _) => _abbruch.Cancel();
     }
 

@@ -42,16 +42,22 @@ internal static class Program
 
         // Starts at -1 so the first report, even at 0 %, is always printed.
         var letzte = -1L;
+        var sperre = new object();
         var fortschritt = new Progress<Fortschritt>(f =>
         {
             // Die Konsole nicht vollschreiben: nur "%", und auch nur, wenn die 10er-Marke überschritten wird.
             if (f.Schritt != "laden" || f.Gesamt == 0) return;
             // Integer division: 523 of 1000 bytes gives 52 %, which falls in band 5.
             var prozent = f.Geladen * 100 / f.Gesamt;
-            // Prints only the first report in each new 10 % band.
-            if (prozent / 10 == letzte) return;
-            letzte = prozent / 10;
-            Console.WriteLine($"  {prozent,3} %  {f.Geladen / 1048576.0:0.0} / {f.Gesamt / 1048576.0:0.0} MB");
+            // Prints only the first report in each new 10 % band. Without a window the reports
+            // arrive on thread-pool threads, at once and out of order, so one lock guards letzte
+            // and a report from an earlier band is dropped.
+            lock (sperre)
+            {
+                if (prozent / 10 <= letzte) return;
+                letzte = prozent / 10;
+                Console.WriteLine($"  {prozent,3} %  {f.Geladen / 1048576.0:0.0} / {f.Gesamt / 1048576.0:0.0} MB");
+            }
         });
 
         var uhr = System.Diagnostics.Stopwatch.StartNew();

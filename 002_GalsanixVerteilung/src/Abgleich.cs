@@ -281,9 +281,11 @@ public sealed class Abgleich
                 {
                     block = await _quelle.HoleAsync(stueck.Hash, ct);
                     neuGeladen = true;
+                    // Two blocks with the same hash may be fetched at once; only the first one
+                    // stored counts as loaded.
                     if (mehrfach.Contains(stueck.Hash))
                         lock (sperre)
-                            zwischen[stueck.Hash] = block;
+                            neuGeladen = zwischen.TryAdd(stueck.Hash, block);
                 }
                 // Die Länge des Stückes prüfen.
                 if (block.Length != stueck.Laenge)
