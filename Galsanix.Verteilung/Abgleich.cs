@@ -239,11 +239,11 @@ public sealed class Abgleich
 
             // Offsets are running sums of the block lengths: lengths 100, 50, 30 give 0, 100, 150.
             var versaetze = new long[datei.Stuecke.Count];
-            long je = 0;
+            long versatz = 0;
             for (var n = 0; n < datei.Stuecke.Count; n++)
             {
-                versaetze[n] = je;
-                je += datei.Stuecke[n].Laenge;
+                versaetze[n] = versatz;
+                versatz += datei.Stuecke[n].Laenge;
             }
 
             var offen = new List<int>();
@@ -269,8 +269,8 @@ public sealed class Abgleich
             }
 
             var zaehler = 0;
-            var wirkung = new ParallelOptions { MaxDegreeOfParallelism = _gleichzeitig, CancellationToken = abbruch };
-            await Parallel.ForEachAsync(offen, wirkung, async (n, ct) =>
+            var optionen = new ParallelOptions { MaxDegreeOfParallelism = _gleichzeitig, CancellationToken = abbruch };
+            await Parallel.ForEachAsync(offen, optionen, async (n, ct) =>
             {
                 var stueck = datei.Stuecke[n];
                 byte[]? block;

@@ -62,7 +62,7 @@ public static class Stueckler
         var max = puffer.Length;
         if (max <= 256 * 1024) return max;                  // Rest unter der Mindestgröße bleibt ganz
         var ende = Math.Min(1024 * 1024, max);
-        var kurz = Math.Min(4 * 1024 * 1024, max);
+        var grenze = Math.Min(4 * 1024 * 1024, max);
         ulong h = 0;
         int i;
         // Hashing starts at the minimum size, and earlier bytes never enter the hash.
@@ -71,14 +71,14 @@ public static class Stueckler
             h = (h * 2) + Gear[puffer[i]];
             if ((h & MaskeStreng) == 0) return i + 1;
         }
-        for (; i < kurz; i++)
+        for (; i < grenze; i++)
         {
             h = (h * 2) + Gear[puffer[i]];
             if ((h & MaskeLocker) == 0) return i + 1;
         }
         // With no match, the cut falls at 4 MB, or at the end of a shorter final rest, e.g. a 3 MB
         // tail stays whole.
-        return kurz;
+        return grenze;
     }
 
     /// <summary>
