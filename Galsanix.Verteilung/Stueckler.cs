@@ -94,13 +94,13 @@ public static class Stueckler
     private static ulong[] BaueGear()
     {
         ulong[] tabelle = new ulong[256];
-        ulong zustand = unchecked(6490107268164362278UL);
+        ulong zustand = 6490107268164362278UL;
         for (var i = 0; i < 256; i++)
         {
-            zustand = unchecked(zustand + 11400714819323198485UL);
+            zustand = unchecked(zustand + 0x9E3779B97F4A7C15UL);
             ulong z = zustand;
-            z = unchecked((z ^ (z >> 30)) * 13787848793156543929UL);
-            z = unchecked((z ^ (z >> 27)) * 10723151780598845931UL);
+            z = unchecked((z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL);
+            z = unchecked((z ^ (z >> 27)) * 0x94D049BB133111EBUL);
             tabelle[i] = z ^ (z >> 31);
         }
         return tabelle;
