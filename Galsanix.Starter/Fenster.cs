@@ -58,9 +58,9 @@ internal sealed class Fenster : Window
                 EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
                 GradientStops =
                 {
-                    new GradientStop(Color.FromArgb(40, 9, 13, 22), 0),
-                    new GradientStop(Color.FromArgb(150, 9, 13, 22), 0.5),
-                    new GradientStop(Color.FromArgb(240, 9, 13, 22), 1),
+                    new GradientStop(Color.FromArgb(40, Dunkel.R, Dunkel.G, Dunkel.B), 0),
+                    new GradientStop(Color.FromArgb(150, Dunkel.R, Dunkel.G, Dunkel.B), 0.5),
+                    new GradientStop(Color.FromArgb(240, Dunkel.R, Dunkel.G, Dunkel.B), 1),
                 },
             },
         });
@@ -109,7 +109,7 @@ internal sealed class Fenster : Window
                 },
             },
             Background = new SolidColorBrush(Color.FromArgb(120, 0, 0, 0)),
-            BorderBrush = new SolidColorBrush(Color.FromArgb(160, 226, 198, 122)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(160, Gold.R, Gold.G, Gold.B)),
             BorderThickness = new Thickness(1),
             IsIndeterminate = true,
         };
@@ -212,7 +212,7 @@ internal sealed class Fenster : Window
         knopf.Resources["ButtonForegroundDisabled"] =
             new SolidColorBrush(Color.FromArgb(170, 230, 220, 200));
         knopf.Resources["ButtonBorderBrushDisabled"] =
-            new SolidColorBrush(Color.FromArgb(80, 226, 198, 122));
+            new SolidColorBrush(Color.FromArgb(80, Gold.R, Gold.G, Gold.B));
         return knopf;
     }
 
